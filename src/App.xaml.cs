@@ -112,7 +112,7 @@ public partial class App : Application
         {
             // An unparsable hotkey string (including the empty default) records false instead of
             // failing startup.
-            try { HotkeyOk[id] = Hotkeys.Register(id, Hotkey.Parse(text)); }
+            try { HotkeyOk[id] = Hotkeys.Register(id, Hotkey.Parse(text), false); }
             catch (FormatException) { HotkeyOk[id] = false; }
         }
         Reg(HkRead, Settings.HotkeyRead);
