@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using NAudio.Wave;
+using NorroDor.App.Win;
 
 namespace NorroDor.App;
 
@@ -16,6 +19,8 @@ public partial class MainWindow : Window
     private static AppSettings S => App.Settings;
 
     private readonly EngineClient _engine = new();
+    private readonly SelectionWatcher _watcher = new();
+    private PopupWindow? _popup;
     private readonly DispatcherTimer _playback = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private WaveOutEvent? _out;
     private AudioQueue? _audio;
@@ -47,6 +52,14 @@ public partial class MainWindow : Window
         _engine.Event += (ev, e) => Dispatcher.BeginInvoke(new Action(() => OnEngineEvent(ev, e)));
         _engine.Audio += (job, idx, pcm) => Dispatcher.BeginInvoke(new Action(() => OnAudio(job, idx, pcm)));
         _engine.Exited += why => Dispatcher.BeginInvoke(new Action(() => OnEngineExited(why)));
+        App.HotkeyPressed += OnHotkey;
+        // the watcher's events come on its own thread
+        _watcher.Selected += (x, y) =>
+        {
+            if (SelectionWatcher.Allowed(x, y)) Dispatcher.BeginInvoke(new Action(() => ShowPopup(x, y)));
+        };
+        _watcher.Dismiss += () => Dispatcher.BeginInvoke(new Action(HidePopup));
+        ApplySelectionSettings();
         SetStatus(() => Loc.T("StStarting"));
         // Started once: until the engine connects Running is false and Send queues.
         _engine.Start();
@@ -99,6 +112,62 @@ public partial class MainWindow : Window
         ClearAudio();
         SetReading(false);
         SetStatus(() => Loc.T("StReady"));
+    }
+
+    private async void OnHotkey(int id)
+    {
+        if (id == App.HkRead) await ReadSelection();
+        else if (id == App.HkPause) Pause();
+        else if (id == App.HkStop) Stop();
+    }
+
+    /// <summary>Скопировать выделение в другой программе и прочитать его.</summary>
+    private async Task ReadSelection()
+    {
+        // Copy waits for the keys to be released and for the clipboard
+        string text = await Task.Run(() => SelectionGrabber.Copy());
+        if (text.Trim() != "")
+        {
+            Speak(text);
+            return;
+        }
+        App.Log("selection: " + SelectionGrabber.LastError);
+        SetStatus(() => Loc.T("StNoText") + ". " + Loc.T("StNoTextHint"), "Rec");
+    }
+
+    // ----- the "Read" button beside a selection -----
+
+    /// <summary>Кнопка у выделения - по настройкам Popup и IbeamOnly.</summary>
+    public void ApplySelectionSettings()
+    {
+        _watcher.Enabled = S.Popup;
+        _watcher.IbeamOnly = S.IbeamOnly;
+        if (!S.Popup) HidePopup();
+    }
+
+    // x, y and the work area are physical pixels, the window's position is in DIPs
+    private void ShowPopup(int x, int y)
+    {
+        _popup ??= new PopupWindow(() =>
+        {
+            HidePopup();
+            _ = ReadSelection();
+        });
+        var dpi = VisualTreeHelper.GetDpi(_popup);
+        var area = SelectionWatcher.WorkArea(x, y);
+        int w = (int)Math.Ceiling(_popup.Width * dpi.DpiScaleX), h = (int)Math.Ceiling(_popup.Height * dpi.DpiScaleY);
+        int left = Math.Max(area.L, Math.Min(x + 12, area.R - w));
+        int top = Math.Max(area.T, Math.Min(y + 16, area.B - h));
+        _popup.Left = left / dpi.DpiScaleX;
+        _popup.Top = top / dpi.DpiScaleY;
+        _popup.Show();
+        _watcher.SetPopupRect(new Rect32(left, top, left + w, top + h));
+    }
+
+    private void HidePopup()
+    {
+        _popup?.Hide();
+        _watcher.SetPopupRect(null);
     }
 
     private void ClearAudio()
@@ -209,6 +278,37 @@ public partial class MainWindow : Window
 
     private void Clear_Click(object sender, RoutedEventArgs e) => txtText.Clear();
 
+    private async void OpenFile_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Filter = Loc.T("OpenFilter") + "|*.doc;*.docx;*.rtf;*.odt;*.txt|" + Loc.T("AllFiles") + "|*.*",
+        };
+        if (dlg.ShowDialog(this) != true) return;
+        string path = dlg.FileName;
+        try
+        {
+            string text;
+            if (Path.GetExtension(path).Equals(".txt", StringComparison.OrdinalIgnoreCase))
+                text = File.ReadAllText(path);
+            else
+            {
+                SetStatus(() => Loc.T("DocOpening"));
+                text = await Task.Run(() => WordReader.Read(path));
+            }
+            if (text.Trim() == "")
+            {
+                SetStatus(() => Loc.T("DocEmpty"), "Rec");
+                return;
+            }
+            txtText.Text = text;
+            string name = Path.GetFileName(path);
+            SetStatus(() => Loc.F("DocOpenedInfo", name, text.Length));
+        }
+        catch (WordReader.MissingException) { SetStatus(() => Loc.T("DocNoWord"), "Rec"); }
+        catch (Exception ex) { SetStatus(() => Loc.T("DocFailed") + ": " + ex.Message, "Rec"); }
+    }
+
     private void Dict_Click(object sender, RoutedEventArgs e) => new DictionaryWindow(this) { Owner = this }.Show();
 
     private void About_Click(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
@@ -274,13 +374,14 @@ public partial class MainWindow : Window
         if (!_shuttingDown) App.Current.ExitApp();
     }
 
-    /// <summary>Перед выходом: сохранить текст, погасить движок, освободить звук.</summary>
+    /// <summary>Перед выходом: сохранить текст, погасить движок, снять перехват мыши, освободить звук.</summary>
     public void Shutdown()
     {
         _shuttingDown = true;
         S.Text = txtText.Text;
         _playback.Stop();
         _engine.Stop();
+        _watcher.Dispose();
         _out?.Dispose();
     }
 

@@ -1,4 +1,5 @@
 using System;
+using NorroDor.App.Win;
 using Forms = System.Windows.Forms;
 
 namespace NorroDor.App;
@@ -31,8 +32,18 @@ public sealed class TrayIcon : IDisposable
     {
         var menu = new Forms.ContextMenuStrip();
         menu.Items.Add(Loc.T("TrayShow"), null, (_, _) => _show());
+        menu.Items.Add(Loc.T("TrayClipboard"), null, (_, _) => _main.Speak(SelectionGrabber.Text()));
         menu.Items.Add(Loc.T("TrayPause"), null, (_, _) => _main.Pause());
         menu.Items.Add(Loc.T("TrayStop"), null, (_, _) => _main.Stop());
+        var popup = new Forms.ToolStripMenuItem(Loc.T("TrayPopup"));
+        popup.Click += (_, _) =>
+        {
+            App.Settings.Popup = !App.Settings.Popup;
+            _main.ApplySelectionSettings();
+            App.SaveSettings();
+        };
+        menu.Opening += (_, _) => popup.Checked = App.Settings.Popup;
+        menu.Items.Add(popup);
         menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add(Loc.T("TrayExit"), null, (_, _) => App.Current.ExitApp());
         var old = _icon.ContextMenuStrip;
