@@ -313,6 +313,8 @@ public partial class MainWindow : Window
 
     private void About_Click(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
 
+    private void Settings_Click(object sender, RoutedEventArgs e) => new SettingsWindow(this) { Owner = this }.ShowDialog();
+
     private void Lang_Click(object sender, RoutedEventArgs e) =>
         Loc.I.Lang = S.Language = (string)((Button)sender).Tag;
 
