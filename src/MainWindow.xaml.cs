@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         else
         {
             _out.Play();
-            SetStatus(_beforePause ?? (() => Loc.T("StReading")), "Ok");
+            SetStatus(_beforePause!, "Ok");
         }
     }
 
