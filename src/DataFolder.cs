@@ -28,8 +28,8 @@ public static class DataFolder
                 return;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            // Up to 6 attempts with 500 ms pauses (about 2.5 s); the sixth failure propagates to
-            // the outer catch.
+            // Up to 6 attempts with 500 ms pauses (about 2.5 s); after the sixth failure the folder
+            // stays where it is and the rest is still moved.
             for (int tries = 0; ; tries++)
             {
                 try
@@ -40,6 +40,11 @@ public static class DataFolder
                 }
                 catch (IOException) when (tries < 5) { Thread.Sleep(500); }
                 catch (UnauthorizedAccessException) when (tries < 5) { Thread.Sleep(500); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    LogEarly(dataDir, $"migrate: {from} left as is: {ex.Message}");
+                    return;
+                }
             }
         }
         void MoveFile(string from, string to)
@@ -48,7 +53,8 @@ public static class DataFolder
             // harmless.
             if (!File.Exists(from) || File.Exists(to)) return;
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            File.Move(from, to);
+            try { File.Move(from, to); }
+            catch (IOException ex) { LogEarly(dataDir, $"migrate: {from} left as is: {ex.Message}"); }
         }
         string Old(string n) => Path.Combine(exeDir, n);
         string New(string n) => Path.Combine(dataDir, n);

@@ -79,4 +79,17 @@ public sealed class DataFolderTests : IDisposable
         Assert.True(File.Exists(Old("settings.json")));
         Assert.Contains("already exists", File.ReadAllText(New("logs/reader.log")));
     }
+
+    [Fact]
+    public void A_folder_that_cannot_move_does_not_stop_the_rest()
+    {
+        Put(Old("runtime/NorroDorEngine.exe"));
+        Put(New("runtime"));                 // a file in the way: the folder's move fails
+        Put(Old("settings.json"), """{ "HotkeyRead": "F9" }""");
+
+        DataFolder.MigrateOldLayout(_exe, Data);
+
+        Assert.True(File.Exists(Old("runtime/NorroDorEngine.exe")));
+        Assert.Equal("F9", AppSettings.Load(New("settings.json")).HotkeyRead);
+    }
 }
