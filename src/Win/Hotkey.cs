@@ -210,7 +210,9 @@ public sealed class HotkeyService : IDisposable
 
     // Обработчики не вызываются на потоке опроса: если обработчик снова зарегистрирует клавишу
     // и будет ждать ответа того же потока — выйдет взаимоблокировка.
-    private static void Raise(Action a) => System.Threading.ThreadPool.QueueUserWorkItem(_ => a());
+    // Each one waits for the one before it, so a release never overtakes its press.
+    private System.Threading.Tasks.Task _raised = System.Threading.Tasks.Task.CompletedTask;
+    private void Raise(Action a) => _raised = _raised.ContinueWith(_ => a(), System.Threading.Tasks.TaskScheduler.Default);
 
     // Нельзя вызывать с потока опроса: ожидание ответа на том же потоке,
     // который обрабатывает очередь, — мёртвая блокировка.
