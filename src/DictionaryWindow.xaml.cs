@@ -25,6 +25,8 @@ public partial class DictionaryWindow : Window
     private const string NL = "\r\n";
 
     private bool _loading = true;
+    // dictionary.txt is there but could not be read: Save refuses, so the file keeps its entries.
+    private string? _readError;
 
     public DictionaryWindow(MainWindow main)
     {
@@ -35,7 +37,12 @@ public partial class DictionaryWindow : Window
         {
             if (File.Exists(FilePath)) text = File.ReadAllText(FilePath, Encoding.UTF8);
         }
-        catch (Exception ex) { App.Log("dictionary read: " + ex.Message); }
+        catch (Exception ex)
+        {
+            App.Log("dictionary read: " + ex.Message);
+            _readError = txtStatus.Text = ex.Message;
+            txtStatus.Foreground = (System.Windows.Media.Brush)FindResource("Rec");
+        }
         // Line endings are normalised to CRLF so TextBox line indexing matches what the file
         // holds.
         txtDict.Text = text.Replace("\r\n", "\n").Replace("\n", NL);
@@ -53,6 +60,7 @@ public partial class DictionaryWindow : Window
     {
         try
         {
+            if (_readError != null) throw new IOException(_readError);
             // Stored with LF and exactly one trailing newline, UTF-8 without BOM.
             string text = txtDict.Text.Replace("\r\n", "\n").TrimEnd() + "\n";
             File.WriteAllText(FilePath, text, new UTF8Encoding(false));
