@@ -79,10 +79,14 @@ public sealed class EngineClient : IDisposable
                 _client.NoDelay = true;
                 listener.Stop();
                 var stream = _client.GetStream();
-                // Writer is set under the lock so Send either queues or writes, never both.
-                lock (_sendLock) _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-                foreach (var m in _pending) Send(m);
-                _pending.Clear();
+                // Writer is set and the queue flushed under the lock, so Send either queues or writes
+                // after the queued messages, and Stop cannot clear the queue while it is flushed.
+                lock (_sendLock)
+                {
+                    _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                    foreach (var m in _pending) Send(m);
+                    _pending.Clear();
+                }
                 ReadLoop(stream);
             }
             catch (Exception ex)
