@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfMouse = System.Windows.Input.Mouse;
 
 namespace NorroDor.App;
 

@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows.Forms;
-
 namespace NorroDor.App;
 
 /// <summary>

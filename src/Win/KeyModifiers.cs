@@ -1,9 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows;
-using Forms = System.Windows.Forms;
 
 namespace NorroDor.App.Win;
 
