@@ -83,7 +83,7 @@ public partial class App : Application
         _main = new MainWindow();
         _tray = new TrayIcon(ShowMain, _main);
         // запустился автозапуском - не выскакиваем на весь экран, сидим в трее
-        if (!e.Args.Contains("--tray"))
+        if (!e.Args.Contains(Autostart.TrayArgument))
             _main.Show();
 
         // выключение ПК / сессии - корректно завершиться

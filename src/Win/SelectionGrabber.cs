@@ -42,7 +42,7 @@ public static class SelectionGrabber
         // A short send is recorded but the clipboard is still polled, since part of the chord may
         // have arrived.
         if (sent != inputs.Length)
-            LastError = $"SendInput {sent}/4, error {Marshal.GetLastWin32Error()}";
+            LastError = $"SendInput {sent}/{inputs.Length}, error {Marshal.GetLastWin32Error()}";
 
         // Wait for the source app to actually write the selection.
         sw.Restart();
